@@ -767,7 +767,8 @@ namespace BaskiDiz {
             };
             document.PrintPage += (_, e) => {
                 var area = e.PageSettings.PrintableArea;
-                var printable = new Frame(area.X * .254, area.Y * .254, area.Width * .254, area.Height * .254);
+                // Mono reports no printable area at all; the whole sheet is taken then.
+                var printable = area.Width > 0 && area.Height > 0 ? new Frame(area.X * .254, area.Y * .254, area.Width * .254, area.Height * .254) : new Frame(0, 0, D.settings.Width, D.settings.Height);
                 try {
                     pages = pages ?? Enumerable.Range(0, PageCount(D)).Select(i => SmartLayout.FitToPrinter(Boxes(D, i), printable, D.settings.equalSize)).ToArray();
                 } catch (Exception x) when (x is ArgumentException || x is InvalidDataException) { stop(x.Message); e.Cancel = true; return; }

@@ -190,7 +190,7 @@ namespace BaskiDiz
         {
             using (Form form = Dialog("SolsaRex — Lisans Aktivasyonu", 300))
             {
-                var key = new TextBox { Location = new Point(28, 124), Width = 464, Font = new Font("Consolas", 11f), CharacterCasing = CharacterCasing.Upper };
+                var key = new TextBox { Location = new Point(28, 124), Width = 464, Font = new Font("Consolas", 11f) };
                 var message = Text("", 9f, FontStyle.Regular, 160, 60);
                 message.ForeColor = Color.FromArgb(166, 52, 52);
                 var paste = Button("Yapıştır", 28, 110);
@@ -204,7 +204,7 @@ namespace BaskiDiz
                     string value = key.Text.Trim();
                     if (value.Length == 0)
                     {
-                        message.Text = UiLocale.Tr("Devam etmek için işletmenize verilen lisans anahtarını girin veya yapıştırın (ör. KB-XXXX-XXXX-XXXX):");
+                        message.Text = UiLocale.Tr("Lisans anahtarını girin.");
                         key.Focus();
                         return;
                     }

@@ -68,6 +68,7 @@ namespace BaskiDiz
                 ["SolsaRex Lisans Aktivasyonu"] = "TrayPrint License Activation",
                 ["Devam etmek için işletmenize verilen lisans anahtarını girin veya yapıştırın (ör. KB-XXXX-XXXX-XXXX):"] =
                     "Enter or paste your license key to activate (e.g. KB-XXXX-XXXX-XXXX):",
+                ["Lisans anahtarını girin."] = "Enter your license key.",
                 ["Yapıştır"] = "Paste", ["Çıkış"] = "Exit", ["Etkinleştir"] = "Activate",
                 ["SolsaRex — Erişim Kilitli"] = "TrayPrint — Access Locked",
                 ["ERİŞİM ASKIYA ALINDI"] = "ACCESS SUSPENDED",

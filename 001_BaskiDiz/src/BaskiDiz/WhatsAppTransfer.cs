@@ -68,7 +68,7 @@ namespace BaskiDiz {
                     File.Copy(file, copy, true); result.Add(copy);
                 }
             } else if (Clipboard.ContainsImage()) {
-                using (var image = Clipboard.GetImage()) {
+                using (var image = Clipboard.GetImage()) if (image != null) {
                     Directory.CreateDirectory(folder);
                     var file = Path.Combine(folder, "WhatsApp-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ".png");
                     image.Save(file, ImageFormat.Png); result.Add(file);

@@ -1,0 +1,131 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
+using System.Windows.Forms;
+using Microsoft.Win32;
+using Xunit;
+using static BaskiDiz.Tests.Support;
+
+namespace BaskiDiz.Tests
+{
+    /// <summary>
+    /// The host, the updater and the installer, run as their callers run them.
+    /// </summary>
+    public class ProgramTests
+    {
+        static byte[] Framed(string json)
+        {
+            var body = Encoding.UTF8.GetBytes(json);
+            return BitConverter.GetBytes(body.Length).Concat(body).ToArray();
+        }
+        static string Reply(byte[] output) => Encoding.UTF8.GetString(output, 4, BitConverter.ToInt32(output, 0));
+
+        [Fact]
+        public void HostAnswersThePingAndQueuesNothingWithoutALicence()
+        {
+            var host = Built("003_Shared", "BaskiDiz.Host.exe");
+            var ping = Run(host, "", Framed("{\"type\":\"raldatix-ping\"}"));
+            Assert.Equal(0, ping.code);
+            Assert.Equal("{\"ok\":true,\"version\":\"1.1.0\",\"protocol\":1,\"installed\":true,\"found\":false}", Reply(ping.output));
+
+            var job = Run(host, "", Framed("{\"version\":1,\"paper\":\"A4\",\"count\":4,\"photos\":[{\"url\":\"https://ornek.example/a.jpg\",\"quality\":\"original\",\"title\":\"a\"}]}"));
+            Assert.Equal(1, job.code);
+            Assert.Contains("\"ok\":false", Reply(job.output));
+            Assert.Contains("etkinleştirilmemiş", Reply(job.output));
+            Assert.Equal(1, Run(host, "", new byte[] { 1, 0, 0, 0, 0x7b }).code);
+        }
+
+        [Fact]
+        public void UpdaterCopiesTheStagedFilesOverTheInstall()
+        {
+            var updater = Built("002_BaskiDizUpdater", "RaldaTix.Updater.exe");
+            var staging = NewFolder(); var install = NewFolder();
+            Directory.CreateDirectory(Path.Combine(staging, "x64"));
+            File.WriteAllText(Path.Combine(staging, "RaldaTix.exe"), "yeni");
+            File.WriteAllText(Path.Combine(staging, "x64", "libSkiaSharp.so"), "yerel");
+            File.WriteAllText(Path.Combine(install, "RaldaTix.exe"), "eski");
+            Assert.Equal(1, Run(updater, "0 \"" + staging + "\"").code);
+            Assert.Equal(0, Run(updater, "0 \"" + staging + "\" \"" + install + "\" \"" + Path.Combine(install, "yok.exe") + "\"").code);
+            Assert.Equal("yeni", File.ReadAllText(Path.Combine(install, "RaldaTix.exe")));
+            Assert.Equal("yerel", File.ReadAllText(Path.Combine(install, "x64", "libSkiaSharp.so")));
+            Assert.False(Directory.Exists(staging));
+        }
+
+        [Fact]
+        public void EmbeddedPayloadCarriesItsHashAndThePrograms()
+        {
+            var assembly = typeof(Installer).Assembly;
+            using (var zip = assembly.GetManifestResourceStream("payload.zip"))
+            using (var hash = new StreamReader(assembly.GetManifestResourceStream("payload.sha256")))
+            using (var sha = SHA256.Create())
+            {
+                Assert.Equal(BitConverter.ToString(sha.ComputeHash(zip)).Replace("-", "").ToLowerInvariant(), hash.ReadToEnd().Trim());
+                zip.Position = 0;
+                using (var archive = new ZipArchive(zip))
+                    Assert.Empty(new[] { "Baglantiyi-kaldir.cmd", "windows/RaldaTix.exe", "windows/RaldaTix.Updater.exe", "windows/BaskiDiz.Host.exe", "windows/SkiaSharp.dll", "windows/x64/libSkiaSharp.so" }
+                        .Except(archive.Entries.Select(e => e.FullName)));
+            }
+        }
+
+        [Fact]
+        public void InstallerUnpacksRegistersAndConnectsChrome()
+        {
+            var registry = Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH");
+            Assert.False(string.IsNullOrEmpty(registry), "the test command points MONO_REGISTRY_PATH at a fresh folder");
+            var release = Path.Combine(registry, "LocalMachine", "software", "microsoft", "net framework setup");
+            if (Directory.Exists(release)) Directory.Delete(release, true);
+            var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BaskiDiz", "Program", "Current");
+            if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            const string key = @"Software\Google\Chrome\NativeMessagingHosts\com.baskidiz.bridge";
+            using (var dialogs = new Dialogs())
+            using (var installer = new Installer())
+            {
+                installer.Show();
+                Find<CheckBox>(installer, "Windows açıldığında WhatsApp kısayolunu etkinleştir").Checked = false;
+                Click(installer, "1. Programı kur");
+                Assert.Contains(".NET Framework 4.8 gerekiyor", dialogs.All);
+                Assert.False(File.Exists(Path.Combine(folder, "windows", "RaldaTix.exe")));
+
+                Assert.Equal(0, System.Diagnostics.Process.Start("sh", "\"" + Repo("stubs/net48-registry.sh") + "\"").WaitForExitCode());
+                Click(installer, "1. Programı kur");
+                Assert.True(File.Exists(Path.Combine(folder, "Baglantiyi-kaldir.cmd")));
+                Assert.True(File.Exists(Path.Combine(folder, "windows", "RaldaTix.Updater.exe")));
+                using (var classes = Registry.CurrentUser.OpenSubKey(@"Software\Classes\RaldaTix.Project\shell\open\command"))
+                    Assert.Equal("\"" + Path.Combine(folder, "windows", "RaldaTix.exe") + "\" \"%1\"", classes.GetValue(""));
+                using (var run = Registry.CurrentUser.OpenSubKey(Program.StartupKey))
+                    Assert.Null(run?.GetValue(Program.StartupName));
+
+                All(installer).OfType<TextBox>().Single().Text = "kimlik";
+                Click(installer, "3. Chrome bağlantısını tamamla");
+                Assert.Contains("32 harfli kimliğini girin", dialogs.All);
+                All(installer).OfType<TextBox>().Single().Text = "bhinfkoclgimeklmgkknbmofnnnnhgfh";
+                Click(installer, "3. Chrome bağlantısını tamamla");
+                var manifest = Path.Combine(folder, "windows", "com.baskidiz.bridge.json");
+                using (var chrome = Registry.CurrentUser.OpenSubKey(key)) Assert.Equal(manifest, chrome.GetValue(""));
+
+            }
+            // A second install keeps the extension that was connected.
+            using (var dialogs = new Dialogs())
+            using (var installer = new Installer())
+            {
+                installer.Show();
+                Click(installer, "1. Programı kur");
+                var manifest = Path.Combine(folder, "windows", "com.baskidiz.bridge.json");
+                var text = File.ReadAllText(manifest);
+                Assert.Contains("chrome-extension://bhinfkoclgimeklmgkknbmofnnnnhgfh/", text);
+                Assert.Contains("\"path\":\"" + Path.Combine(folder, "windows", "BaskiDiz.Host.exe") + "\"", text);
+                Assert.StartsWith("Güncelleme tamamlandı.", installer.Controls.OfType<Label>().Single(l => l.Dock == DockStyle.Bottom).Text);
+            }
+            var ping = Run(Path.Combine(folder, "windows", "BaskiDiz.Host.exe"), "", Framed("{\"type\":\"raldatix-ping\"}"));
+            Assert.Contains("\"found\":true", Reply(ping.output));
+        }
+    }
+
+    static class ProcessExtensions
+    {
+        internal static int WaitForExitCode(this System.Diagnostics.Process process) { process.WaitForExit(); return process.ExitCode; }
+    }
+}
