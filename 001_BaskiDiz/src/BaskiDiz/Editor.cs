@@ -119,8 +119,8 @@ namespace BaskiDiz {
             margin = Num(0, 30, 0, v => Settings(s => s.margin = (int)v, true));
             gap = Num(0, 20, 0, v => Settings(s => s.gap = (int)v, true));
             count = Num(1, 36, 0, v => Change(d => d.ApplyGridLayout(d.settings.paper, (int)v)));
-            customWidth = Num(0.5m, 42, 1, v => Settings(s => s.photoWidth = (double)v * 10, D.settings.equalSize));
-            customHeight = Num(0.5m, 42, 1, v => Settings(s => s.photoHeight = (double)v * 10, D.settings.equalSize));
+            customWidth = Num(0.5m, 42, 2, v => Settings(s => s.photoWidth = (double)v * 10, D.settings.equalSize));
+            customHeight = Num(0.5m, 42, 2, v => Settings(s => s.photoHeight = (double)v * 10, D.settings.equalSize));
             frameWidth = Num(0.5m, 420, 1, v => ResizeSelected(3, (double)v, 0));
             frameHeight = Num(0.5m, 420, 1, v => ResizeSelected(5, 0, (double)v));
             paper.Items.AddRange(Papers);
@@ -777,6 +777,9 @@ namespace BaskiDiz {
                 // The graphics start at the printer's hard margin; moving back puts (0, 0) on the
                 // paper's corner, where the frames are measured from.
                 g.TranslateTransform(-e.PageSettings.HardMarginX * .254f, -e.PageSettings.HardMarginY * .254f);
+                // A printer that keeps the page upright (Mono's does) gets the landscape sheet
+                // turned onto it.
+                if (D.settings.horizontal && e.PageBounds.Width < e.PageBounds.Height) { g.TranslateTransform(e.PageBounds.Width * .254f, 0); g.RotateTransform(90); }
                 Func<Frame, RectangleF> map = f => new RectangleF((float)f.x, (float)f.y, (float)f.w, (float)f.h);
                 int first = page * PerPage(D);
                 for (int i = 0; i < pages[page].Length; i++) {
