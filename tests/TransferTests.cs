@@ -47,6 +47,9 @@ namespace BaskiDiz.Tests
             // Mono's X11 clipboard hands back no image, so the PNG branch is not reached here.
             Clipboard.SetText("yalnız metin");
             Assert.Empty(WhatsAppTransfer.ReadClipboard(Path.Combine(folder, "3")));
+
+            // Mono has no user32 hot key: the transfer stays off and the program goes on.
+            using (var work = Work(NewFolder())) new WhatsAppTransfer(work).Dispose();
         }
     }
 }

@@ -21,14 +21,16 @@ namespace BaskiDiz {
 
         public WhatsAppTransfer(Workspace workspace) {
             this.workspace = workspace;
-            window = new HotKeyWindow(this);
             try {
+                // Where there is no user32 (Mono) this throws before any window is made.
+                GetForegroundWindow();
+                window = new HotKeyWindow(this);
                 window.CreateHandle(new CreateParams());
                 if (RegisterHotKey(window.Handle, HotKeyId, ModControl | ModShift, (uint)Keys.Y)) return;
+                // Another program holds the hot key: the transfer stays off.
+                window.DestroyHandle();
             } catch (Exception x) when (x is DllNotFoundException || x is EntryPointNotFoundException) { }
-            // No hot key (another program holds it, or there is no user32): the program runs on
-            // without the transfer.
-            window.DestroyHandle(); window = null;
+            window = null;
         }
 
         async void OnHotKey() {
