@@ -92,6 +92,15 @@ namespace BaskiDiz.Tests
                 Assert.Contains("Eşit ölçü modundaki fotoğraf kutuları aynı ölçüde olmalı.", dialogs.All);
                 Assert.Equal(before, window.D.Fingerprint());
 
+                var sizes = All(window).OfType<ComboBox>().Single(c => c.Items.Count == 6);
+                sizes.SelectedIndex = 2;
+                Assert.Equal(180, window.D.settings.CommonHeight);
+                sizes.SelectedIndex = 5;
+                Box(window, "En · cm").Value = 12.5m;
+                Assert.Equal(125, window.D.settings.CommonWidth, 6);
+                Find<RadioButton>(window, UiLocale.Tr("Doldur")).Checked = true;
+                Assert.True(window.D.settings.cropToFill);
+
                 Click(window, "4 eşit fotoğraf");
                 Find<ComboBox>(window, "A4").SelectedIndex = 2;
                 Box(window, "Kenar · mm").Value = 30;

@@ -98,7 +98,7 @@ namespace BaskiDiz {
 
             list.SelectedIndexChanged += (_, __) => {
                 if (syncing || list.SelectedIndex < 0) return;
-                D.selected = list.SelectedIndex; D.page = D.selected / PerPage(D); Refresh(false);
+                D.selected = list.SelectedIndex; D.page = D.selected / PerPage(D); Sync(false);
             };
             var left = new Panel { Dock = DockStyle.Left, Width = LeftWidth, Padding = new Padding(6) };
             left.Controls.Add(list);
@@ -137,7 +137,7 @@ namespace BaskiDiz {
             sizes.SelectedIndexChanged += (_, __) => {
                 if (syncing) return;
                 customSize = sizes.SelectedIndex == CommonSizes.Length;
-                if (customSize) { Refresh(false); return; }
+                if (customSize) { Sync(false); return; }
                 var size = CommonSizes[sizes.SelectedIndex];
                 Settings(s => { s.photoWidth = size[0]; s.photoHeight = size[1]; }, D.settings.equalSize);
             };
@@ -179,7 +179,7 @@ namespace BaskiDiz {
             autosave.Tick += (_, __) => { autosave.Stop(); SetStatus(WriteRecovery() ? "Otomatik korunuyor" : "Otomatik kayıt hatası"); };
             Resize += (_, __) => UseSections(DesktopLayout.UseTabs(Width, DeviceDpi));
             Load += (_, __) => UseSections(DesktopLayout.UseTabs(Width, DeviceDpi));
-            Refresh(false);
+            Sync(false);
         }
 
         /// <summary>
@@ -291,22 +291,22 @@ namespace BaskiDiz {
                 next.page = Math.Max(0, Math.Min(next.page, PageCount(next) - 1));
                 next.Validate();
             } catch (Exception x) when (x is InvalidDataException || x is ArgumentException) {
-                Refresh(false);
+                Sync(false);
                 MessageBox.Show(this, x.Message, UiLocale.Brand, MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return false;
             }
-            history.Remember(D); D = next; Refresh(true);
+            history.Remember(D); D = next; Sync(true);
             return true;
         }
         void Settings(Action<PageSettings> edit, bool relayout) => Change(d => { edit(d.settings); if (relayout) d.ArrangeAutomatically(); });
         void EditSelected(Action<PhotoData> edit) { if (D.selected >= 0) Change(d => edit(d.photos[d.selected])); }
-        void Step(Func<Document, Document> step) { D = step(D); Refresh(true); }
+        void Step(Func<Document, Document> step) { D = step(D); Sync(true); }
 
         /// <summary>
         /// Redraws and brings every control in line with the document; after a change the
         /// recovery file is written shortly after.
         /// </summary>
-        void Refresh(bool changed) {
+        void Sync(bool changed) {
             syncing = true;
             try {
                 var s = D.settings;
@@ -338,7 +338,7 @@ namespace BaskiDiz {
         static decimal Clamp(NumericUpDown box, double value) => Math.Max(box.Minimum, Math.Min(box.Maximum, (decimal)Math.Round(value, box.DecimalPlaces)));
         void SetStatus(string text) { status.Text = UiLocale.Tr(text); }
 
-        void Turn(int step) { D.page = Math.Max(0, Math.Min(PageCount(D) - 1, D.page + step)); Refresh(false); }
+        void Turn(int step) { D.page = Math.Max(0, Math.Min(PageCount(D) - 1, D.page + step)); Sync(false); }
         void MoveSelected(int step) {
             int at = D.selected, to = at + step;
             if (at < 0 || to < 0 || to >= D.photos.Count) return;
@@ -524,7 +524,7 @@ namespace BaskiDiz {
                 dragHandle = Array.FindIndex(Handles(PixelRect(selected)), h => Math.Abs(h.X - e.X) <= 6 && Math.Abs(h.Y - e.Y) <= 6);
             if (dragHandle < 0) {
                 int hit = HitTest(e.Location);
-                if (hit != D.selected) { D.selected = hit; Refresh(false); }
+                if (hit != D.selected) { D.selected = hit; Sync(false); }
                 dragHandle = hit >= 0 ? -1 : -2;
             }
             if (e.Button == MouseButtons.Right) { dragHandle = -2; if (D.selected >= 0) menu.Show(canvas, e.Location); return; }
@@ -697,7 +697,7 @@ namespace BaskiDiz {
             try {
                 var opened = await Task.Run(() => { var document = Store.Open(file, assets); return Tuple.Create(document, LoadPreviews(document)); });
                 Replace(opened.Item1, opened.Item2); ProjectPath = file; savedFingerprint = D.Fingerprint();
-                Refresh(false); workspace.RefreshNames();
+                Sync(false); workspace.RefreshNames();
             } catch (Exception x) {
                 MessageBox.Show(this, x.Message, "Proje açılamadı", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             } finally { Busy = false; }
@@ -707,7 +707,7 @@ namespace BaskiDiz {
             try {
                 var loaded = await Task.Run(() => LoadPreviews(r.document));
                 Replace(r.document, loaded); ProjectPath = r.projectPath; savedFingerprint = r.savedFingerprint;
-                Refresh(false); workspace.RefreshNames();
+                Sync(false); workspace.RefreshNames();
             } catch (Exception x) {
                 MessageBox.Show(this, x.Message, "Çalışmalar kurtarılamadı", MessageBoxButtons.OK, MessageBoxIcon.Warning);
             } finally { Busy = false; }
