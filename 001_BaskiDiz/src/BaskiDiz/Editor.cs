@@ -370,8 +370,8 @@ namespace BaskiDiz {
         }
 
         /// <summary>
-        /// Vesikalık: equal 45 × 60 mm boxes, the selected photo and its copies sharing one
-        /// copyGroup.
+        /// Vesikalık: the selected photo and its copies, sharing one copyGroup, in equal
+        /// 45 × 60 mm boxes, as many to a page as were asked for.
         /// </summary>
         void Passport() {
             if (D.selected < 0) { MessageBox.Show(this, UiLocale.Tr("Bir fotoğraf seçin."), UiLocale.Brand); return; }
@@ -395,7 +395,7 @@ namespace BaskiDiz {
                     added.Add(new PhotoData { title = source.title, asset = asset, turns = source.turns, copyGroup = group, fitEntireImage = source.fitEntireImage, scanEnhance = source.scanEnhance });
                 }
             } catch (Exception x) { MessageBox.Show(this, x.Message, UiLocale.Brand); return; }
-            Change(d => { EqualSize(d, 45, 60); d.photos[d.selected].copyGroup = group; d.photos.InsertRange(d.selected + 1, added); });
+            Change(d => { EqualSize(d, 45, 60); d.settings.count = copies; d.photos[d.selected].copyGroup = group; d.photos.InsertRange(d.selected + 1, added); });
         }
 
         // ---- Layout -----------------------------------------------------------------------
