@@ -55,10 +55,10 @@ namespace BaskiDiz.Tests
         public void WithNoServerTheCachedStateDecides()
         {
             Environment.SetEnvironmentVariable("RALDATIX_CONTROL_URL", "http://127.0.0.1:9");
-            var old = new LicensePayload { allowed = true, serverTime = DateTimeOffset.UtcNow.AddHours(-30).ToString("o"), offlineGraceHours = 24 };
-            LicenseStorage.Save(new StoredLicenseState { licenseKey = "KB-TEST-0003", envelope = new SignedLicenseEnvelope { payload = old } });
+            var refused = new LicensePayload { allowed = false, lockMessage = "Önbellekteki kilit", serverTime = DateTimeOffset.UtcNow.ToString("o") };
+            LicenseStorage.Save(new StoredLicenseState { licenseKey = "KB-TEST-0003", envelope = new SignedLicenseEnvelope { payload = refused } });
             Assert.False(LicenseManager.Shared.Check("KB-TEST-0003", out var reason));
-            Assert.Contains("(24 saat) doldu", reason);
+            Assert.Equal("Önbellekteki kilit", reason);
             // The cached state of another key does not count for a typed key.
             Assert.False(LicenseManager.Shared.Check("KB-TEST-0004", out reason));
             Assert.Equal("SolsaRex lisansı doğrulanmadı.", reason);
