@@ -361,10 +361,9 @@ namespace BaskiDiz {
         /// </summary>
         void Arrange(Document d, Func<Frame, double, IReadOnlyList<double>, Frame[]> arrange) {
             var s = d.settings; int per = PerPage(d);
-            var area = new Frame(s.margin, s.margin, s.Width - 2 * s.margin, s.Height - 2 * s.margin);
             for (int first = 0; first < d.photos.Count; first += per) {
                 var page = d.photos.Skip(first).Take(per).ToList();
-                var frames = arrange(area, s.gap, page.Select(Ratio).ToList());
+                var frames = arrange(Inside(s), s.gap, page.Select(Ratio).ToList());
                 for (int i = 0; i < page.Count; i++) { page[i].frame = frames[i]; page[i].zoom = 1; }
             }
         }
@@ -400,6 +399,10 @@ namespace BaskiDiz {
 
         // ---- Layout -----------------------------------------------------------------------
 
+        /// <summary>
+        /// The sheet inside its margins, where automatic and arranged frames go.
+        /// </summary>
+        static Frame Inside(PageSettings s) => new Frame(s.margin, s.margin, s.Width - 2 * s.margin, s.Height - 2 * s.margin);
         static int PerPage(Document d) => Math.Max(1, d.settings.PhotosPerPage);
         static int PageCount(Document d) => Math.Max(1, (d.photos.Count + PerPage(d) - 1) / PerPage(d));
 
@@ -421,7 +424,7 @@ namespace BaskiDiz {
             var boxes = new Frame[n];
             if (n == 0) return boxes;
             if (s.automaticLayout)
-                boxes = SmartLayout.ArrangeNatural(new Frame(s.margin, s.margin, s.Width - 2 * s.margin, s.Height - 2 * s.margin), s.gap, d.photos.Skip(first).Take(n).Select(Ratio).ToList());
+                boxes = SmartLayout.ArrangeNatural(Inside(s), s.gap, d.photos.Skip(first).Take(n).Select(Ratio).ToList());
             else if (s.equalSize) for (int i = 0; i < n; i++) boxes[i] = EqualLayout.Box(s, first + i, d.photos.Count);
             else {
                 var cells = BaskiDiz.Shared.Layout.Cells(s.Width, s.Height, s.margin, s.gap, s.count, n);
