@@ -118,30 +118,29 @@ namespace BaskiDiz.Tests
                 Click(window, "Tek");
                 window.D.photos[1].scanEnhance = true;
                 string stopped = null;
-                var preview = new PreviewPrintController();
-                using (var document = window.PrintDocument(message => stopped = message))
-                {
-                    document.PrintController = preview;
-                    document.Print();
-                }
-                var pages = preview.GetPreviewPageInfo();
+                var pages = PrintOnOneGraphics(window, message => stopped = message);
                 Assert.Null(stopped);
-                Assert.Equal(2, pages.Length);
-                using (var first = new Bitmap(pages[0].Image))
-                using (var second = new Bitmap(pages[1].Image))
-                {
-                    Assert.Equal(Color.Red.ToArgb(), first.GetPixel(first.Width / 2, first.Height / 2).ToArgb());
-                    // The scan look turns the blue page grey.
-                    var grey = second.GetPixel(second.Width / 2, second.Height / 2);
-                    Assert.True(grey.R == grey.G && grey.G == grey.B);
-                }
+                Assert.Equal(2, pages.Count);
+                Assert.Equal(Color.Red.ToArgb(), pages[0].GetPixel(pages[0].Width / 2, pages[0].Height / 2).ToArgb());
+                // The scan look turns the blue page grey.
+                var grey = pages[1].GetPixel(pages[1].Width / 2, pages[1].Height / 2);
+                Assert.True(grey.R == grey.G && grey.G == grey.B);
+
+                // A landscape sheet is turned onto the upright page, the second page as the first:
+                // the sheet's top half, where the fifth photo stands, is the page's right half.
+                Wait(window.ImportTransferredFiles(new[] { Picture(folder, "c.png", 300, 200, Color.Yellow), Picture(folder, "d.png", 300, 200, Color.Yellow), Picture(folder, "e.png", 300, 200, Color.Green) }));
+                Click(window, "4 eşit fotoğraf");
+                Find<CheckBox>(window, UiLocale.Tr("Yatay")).Checked = true;
+                pages = PrintOnOneGraphics(window, message => stopped = message);
+                Assert.Equal(2, pages.Count);
+                Assert.Equal(Color.Green.ToArgb(), pages[1].GetPixel(pages[1].Width * 5 / 6, pages[1].Height / 2).ToArgb());
 
                 // A printer whose printable area keeps 30 mm from each edge cannot take a row of
                 // two ID boxes at their size.
-                Click(window, "4 eşit fotoğraf");
+                Find<CheckBox>(window, UiLocale.Tr("Yatay")).Checked = false;
                 Click(window, "Kimlik · 1:1");
                 Box(window, "Kenar · mm").Value = 0;
-                preview = new PreviewPrintController();
+                var preview = new PreviewPrintController();
                 using (var document = window.PrintDocument(message => stopped = message))
                 {
                     document.QueryPageSettings += (_, e) => typeof(System.Drawing.Printing.PageSettings).GetField("printableArea", BindingFlags.Instance | BindingFlags.NonPublic)
@@ -157,6 +156,30 @@ namespace BaskiDiz.Tests
                 Assert.Empty(dialogs.Seen);
                 window.FinishUiCheck();
             }
+        }
+
+        /// <summary>
+        /// Prints the way Mono's printer does, handing every page the same graphics, and keeps a
+        /// copy of each page at 100 pixels an inch.
+        /// </summary>
+        static List<Bitmap> PrintOnOneGraphics(Editor window, Action<string> stop)
+        {
+            var controller = new OneGraphics();
+            using (var document = window.PrintDocument(stop)) { document.PrintController = controller; document.Print(); }
+            return controller.Pages;
+        }
+
+        sealed class OneGraphics : PrintController
+        {
+            Bitmap sheet; Graphics graphics;
+            internal readonly List<Bitmap> Pages = new List<Bitmap>();
+            public override Graphics OnStartPage(PrintDocument document, PrintPageEventArgs e)
+            {
+                if (graphics == null) { sheet = new Bitmap(e.PageBounds.Width, e.PageBounds.Height); sheet.SetResolution(100, 100); graphics = Graphics.FromImage(sheet); }
+                graphics.Clear(Color.White);
+                return graphics;
+            }
+            public override void OnEndPage(PrintDocument document, PrintPageEventArgs e) => Pages.Add((Bitmap)sheet.Clone());
         }
     }
 }

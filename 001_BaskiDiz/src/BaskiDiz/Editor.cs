@@ -775,7 +775,8 @@ namespace BaskiDiz {
                 try {
                     pages = pages ?? Enumerable.Range(0, PageCount(D)).Select(i => SmartLayout.FitToPrinter(Boxes(D, i), printable, D.settings.equalSize)).ToArray();
                 } catch (Exception x) when (x is ArgumentException || x is InvalidDataException) { stop(x.Message); e.Cancel = true; return; }
-                var g = e.Graphics;
+                // Mono hands every page the same graphics; each page starts from the state it was given.
+                var g = e.Graphics; var state = g.Save();
                 g.PageUnit = GraphicsUnit.Millimeter;
                 // The graphics start at the printer's hard margin; moving back puts (0, 0) on the
                 // paper's corner, where the frames are measured from.
@@ -796,6 +797,7 @@ namespace BaskiDiz {
                         DrawPhoto(g, scanned ?? bitmap, p, box, map);
                 }
                 if (D.settings.cutMarks) using (var pen = new Pen(Color.DimGray, .2f)) DrawCutMarks(g, pages[page], map, pen, 4);
+                g.Restore(state);
                 e.HasMorePages = ++page < pages.Length;
             };
             return document;
