@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -80,47 +81,97 @@ namespace BaskiDiz.Tests
             var folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BaskiDiz", "Program", "Current");
             if (Directory.Exists(folder)) Directory.Delete(folder, true);
             const string key = @"Software\Google\Chrome\NativeMessagingHosts\com.baskidiz.bridge";
-            using (var dialogs = new Dialogs())
-            using (var installer = new Installer())
+            using (new KeptUserKeys(@"Software\Classes\.raldatix", @"Software\Classes\RaldaTix.Project", Program.StartupKey, key))
             {
-                installer.Show();
-                Find<CheckBox>(installer, "Windows açıldığında WhatsApp kısayolunu etkinleştir").Checked = false;
-                Click(installer, "1. Programı kur");
-                Assert.Contains(".NET Framework 4.8 gerekiyor", dialogs.All);
-                Assert.False(File.Exists(Path.Combine(folder, "windows", "RaldaTix.exe")));
+                using (var dialogs = new Dialogs())
+                using (var installer = new Installer())
+                {
+                    installer.Show();
+                    Find<CheckBox>(installer, "Windows açıldığında WhatsApp kısayolunu etkinleştir").Checked = false;
+                    Click(installer, "1. Programı kur");
+                    Assert.Contains(".NET Framework 4.8 gerekiyor", dialogs.All);
+                    Assert.False(File.Exists(Path.Combine(folder, "windows", "RaldaTix.exe")));
 
-                Assert.Equal(0, System.Diagnostics.Process.Start("sh", "\"" + Repo("stubs/net48-registry.sh") + "\"").WaitForExitCode());
-                Click(installer, "1. Programı kur");
-                Assert.True(File.Exists(Path.Combine(folder, "Baglantiyi-kaldir.cmd")));
-                Assert.True(File.Exists(Path.Combine(folder, "windows", "RaldaTix.Updater.exe")));
-                using (var classes = Registry.CurrentUser.OpenSubKey(@"Software\Classes\RaldaTix.Project\shell\open\command"))
-                    Assert.Equal("\"" + Path.Combine(folder, "windows", "RaldaTix.exe") + "\" \"%1\"", classes.GetValue(""));
-                using (var run = Registry.CurrentUser.OpenSubKey(Program.StartupKey))
-                    Assert.Null(run?.GetValue(Program.StartupName));
+                    Assert.Equal(0, System.Diagnostics.Process.Start("sh", "\"" + Repo("stubs/net48-registry.sh") + "\"").WaitForExitCode());
+                    Click(installer, "1. Programı kur");
+                    Assert.True(File.Exists(Path.Combine(folder, "Baglantiyi-kaldir.cmd")));
+                    Assert.True(File.Exists(Path.Combine(folder, "windows", "RaldaTix.Updater.exe")));
+                    using (var classes = Registry.CurrentUser.OpenSubKey(@"Software\Classes\RaldaTix.Project\shell\open\command"))
+                        Assert.Equal("\"" + Path.Combine(folder, "windows", "RaldaTix.exe") + "\" \"%1\"", classes.GetValue(""));
+                    using (var run = Registry.CurrentUser.OpenSubKey(Program.StartupKey))
+                        Assert.Null(run?.GetValue(Program.StartupName));
 
-                All(installer).OfType<TextBox>().Single().Text = "kimlik";
-                Click(installer, "3. Chrome bağlantısını tamamla");
-                Assert.Contains("32 harfli kimliğini girin", dialogs.All);
-                All(installer).OfType<TextBox>().Single().Text = "bhinfkoclgimeklmgkknbmofnnnnhgfh";
-                Click(installer, "3. Chrome bağlantısını tamamla");
-                var manifest = Path.Combine(folder, "windows", "com.baskidiz.bridge.json");
-                using (var chrome = Registry.CurrentUser.OpenSubKey(key)) Assert.Equal(manifest, chrome.GetValue(""));
+                    All(installer).OfType<TextBox>().Single().Text = "kimlik";
+                    Click(installer, "3. Chrome bağlantısını tamamla");
+                    Assert.Contains("32 harfli kimliğini girin", dialogs.All);
+                    All(installer).OfType<TextBox>().Single().Text = "bhinfkoclgimeklmgkknbmofnnnnhgfh";
+                    Click(installer, "3. Chrome bağlantısını tamamla");
+                    var manifest = Path.Combine(folder, "windows", "com.baskidiz.bridge.json");
+                    using (var chrome = Registry.CurrentUser.OpenSubKey(key)) Assert.Equal(manifest, chrome.GetValue(""));
 
+                }
+                // A second install keeps the extension that was connected.
+                using (var dialogs = new Dialogs())
+                using (var installer = new Installer())
+                {
+                    installer.Show();
+                    Click(installer, "1. Programı kur");
+                    var manifest = Path.Combine(folder, "windows", "com.baskidiz.bridge.json");
+                    var text = File.ReadAllText(manifest);
+                    Assert.Contains("chrome-extension://bhinfkoclgimeklmgkknbmofnnnnhgfh/", text);
+                    Assert.Contains("\"path\":\"" + Path.Combine(folder, "windows", "BaskiDiz.Host.exe") + "\"", text);
+                    Assert.StartsWith("Güncelleme tamamlandı.", installer.Controls.OfType<Label>().Single(l => l.Dock == DockStyle.Bottom).Text);
+                }
+                var ping = Run(Path.Combine(folder, "windows", "BaskiDiz.Host.exe"), "", Framed("{\"type\":\"raldatix-ping\"}"));
+                Assert.Contains("\"found\":true", Reply(ping.output));
             }
-            // A second install keeps the extension that was connected.
-            using (var dialogs = new Dialogs())
-            using (var installer = new Installer())
+        }
+    }
+
+    /// <summary>
+    /// Puts back the user's own registry keys that the installer writes: Mono keeps CurrentUser
+    /// under $HOME whatever MONO_REGISTRY_PATH says. A key that was missing goes away again from
+    /// its highest missing parent below the top level.
+    /// </summary>
+    sealed class KeptUserKeys : IDisposable
+    {
+        sealed class Tree
+        {
+            internal readonly Dictionary<string, (object value, RegistryValueKind kind)> Values = new Dictionary<string, (object, RegistryValueKind)>();
+            internal readonly Dictionary<string, Tree> Keys = new Dictionary<string, Tree>();
+        }
+        readonly Dictionary<string, Tree> kept = new Dictionary<string, Tree>();
+
+        internal KeptUserKeys(params string[] paths)
+        {
+            foreach (var wanted in paths)
             {
-                installer.Show();
-                Click(installer, "1. Programı kur");
-                var manifest = Path.Combine(folder, "windows", "com.baskidiz.bridge.json");
-                var text = File.ReadAllText(manifest);
-                Assert.Contains("chrome-extension://bhinfkoclgimeklmgkknbmofnnnnhgfh/", text);
-                Assert.Contains("\"path\":\"" + Path.Combine(folder, "windows", "BaskiDiz.Host.exe") + "\"", text);
-                Assert.StartsWith("Güncelleme tamamlandı.", installer.Controls.OfType<Label>().Single(l => l.Dock == DockStyle.Bottom).Text);
+                var path = wanted;
+                // Mono answers for a top-level key such as Software even when it holds nothing.
+                for (var parent = path.Substring(0, path.LastIndexOf('\\')); parent.Contains('\\') && Read(parent) == null; parent = path.Substring(0, path.LastIndexOf('\\'))) path = parent;
+                kept[path] = Read(path);
             }
-            var ping = Run(Path.Combine(folder, "windows", "BaskiDiz.Host.exe"), "", Framed("{\"type\":\"raldatix-ping\"}"));
-            Assert.Contains("\"found\":true", Reply(ping.output));
+        }
+        static Tree Read(string path) { using (var key = Registry.CurrentUser.OpenSubKey(path)) return key == null ? null : Read(key); }
+        static Tree Read(RegistryKey key)
+        {
+            var tree = new Tree();
+            foreach (var name in key.GetValueNames()) tree.Values[name] = (key.GetValue(name, null, RegistryValueOptions.DoNotExpandEnvironmentNames), key.GetValueKind(name));
+            foreach (var name in key.GetSubKeyNames()) using (var sub = key.OpenSubKey(name)) tree.Keys[name] = Read(sub);
+            return tree;
+        }
+        static void Write(RegistryKey key, Tree tree)
+        {
+            foreach (var value in tree.Values) key.SetValue(value.Key, value.Value.value, value.Value.kind);
+            foreach (var sub in tree.Keys) using (var child = key.CreateSubKey(sub.Key)) Write(child, sub.Value);
+        }
+        public void Dispose()
+        {
+            foreach (var path in kept)
+            {
+                Registry.CurrentUser.DeleteSubKeyTree(path.Key, false);
+                if (path.Value != null) using (var key = Registry.CurrentUser.CreateSubKey(path.Key)) Write(key, path.Value);
+            }
         }
     }
 
