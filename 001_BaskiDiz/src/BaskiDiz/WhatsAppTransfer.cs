@@ -11,7 +11,8 @@ using System.Windows.Forms;
 namespace BaskiDiz {
     /// <summary>
     /// The Ctrl+Shift+Y shortcut for WhatsApp Desktop: copies the photos selected there and hands
-    /// them to the workspace. Where the hot key cannot be registered the transfer stays off.
+    /// them to the workspace. Pressed in another program, the key goes on to that program (Chrome
+    /// takes the same shortcut). Where the hot key cannot be registered the transfer stays off.
     /// </summary>
     sealed class WhatsAppTransfer : IDisposable {
         const int HotKeyId = 0x5259, WmHotKey = 0x0312, ModControl = 0x2, ModShift = 0x4, KeyUp = 0x2;
@@ -34,7 +35,15 @@ namespace BaskiDiz {
         }
 
         async void OnHotKey() {
-            if (!workspace.TransferAvailable || !FromWhatsApp()) return;
+            if (!FromWhatsApp()) {
+                // The hot key is let go while Y is sent on (the user still holds Ctrl and Shift),
+                // then taken again.
+                UnregisterHotKey(window.Handle, HotKeyId);
+                keybd_event((byte)Keys.Y, 0, 0, UIntPtr.Zero); keybd_event((byte)Keys.Y, 0, KeyUp, UIntPtr.Zero);
+                RegisterHotKey(window.Handle, HotKeyId, ModControl | ModShift, (uint)Keys.Y);
+                return;
+            }
+            if (!workspace.TransferAvailable) return;
             // The user still holds Shift; it is released first so the copy is a plain Ctrl+C.
             keybd_event((byte)Keys.ShiftKey, 0, KeyUp, UIntPtr.Zero);
             Clipboard.Clear();
