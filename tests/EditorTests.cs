@@ -12,8 +12,6 @@ namespace BaskiDiz.Tests
 {
     public class EditorTests
     {
-        static void Add(Editor window, params string[] files) => Wait(window.ImportTransferredFiles(files));
-
         static Color CanvasPixel(Editor window, Frame frame)
         {
             var canvas = All(window).OfType<Canvas>().Single();

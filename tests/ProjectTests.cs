@@ -26,7 +26,7 @@ namespace BaskiDiz.Tests
             using (var work = Work(folder))
             {
                 var window = work.Windows[0];
-                Wait(window.ImportTransferredFiles(new[] { Picture(folder, "a.png", 300, 200, Color.Red), Picture(folder, "b.png", 200, 300, Color.Blue) }));
+                Add(window, Picture(folder, "a.png", 300, 200, Color.Red), Picture(folder, "b.png", 200, 300, Color.Blue));
                 Click(window, "2 × A5 · Kapak");
                 All(window).OfType<ListBox>().Single().SelectedIndex = 1;
                 Find<RadioButton>(window, UiLocale.Tr("Serbest boyut")).Checked = true;
@@ -114,7 +114,7 @@ namespace BaskiDiz.Tests
             using (var work = Work(folder))
             {
                 var window = work.Windows[0];
-                Wait(window.ImportTransferredFiles(new[] { Picture(folder, "a.png", 300, 200, Color.Red), Picture(folder, "b.png", 200, 300, Color.Blue) }));
+                Add(window, Picture(folder, "a.png", 300, 200, Color.Red), Picture(folder, "b.png", 200, 300, Color.Blue));
                 Click(window, "Tek");
                 window.D.photos[1].scanEnhance = true;
                 string stopped = null;
@@ -128,7 +128,7 @@ namespace BaskiDiz.Tests
 
                 // A landscape sheet is turned onto the upright page, the second page as the first:
                 // the sheet's top half, where the fifth photo stands, is the page's right half.
-                Wait(window.ImportTransferredFiles(new[] { Picture(folder, "c.png", 300, 200, Color.Yellow), Picture(folder, "d.png", 300, 200, Color.Yellow), Picture(folder, "e.png", 300, 200, Color.Green) }));
+                Add(window, Picture(folder, "c.png", 300, 200, Color.Yellow), Picture(folder, "d.png", 300, 200, Color.Yellow), Picture(folder, "e.png", 300, 200, Color.Green));
                 Click(window, "4 eşit fotoğraf");
                 Find<CheckBox>(window, UiLocale.Tr("Yatay")).Checked = true;
                 pages = PrintOnOneGraphics(window, message => stopped = message);

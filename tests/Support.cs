@@ -93,6 +93,7 @@ namespace BaskiDiz.Tests
             }
         }
         internal static void Wait(Task task) { Pump(() => task.IsCompleted); task.GetAwaiter().GetResult(); }
+        internal static void Add(Editor window, params string[] files) => Wait(window.ImportTransferredFiles(files));
 
         internal static IEnumerable<Control> All(Control root) => root.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(All(c)));
         internal static T Find<T>(Control root, string text) where T : Control => All(root).OfType<T>().First(c => c.Text == text);
