@@ -148,10 +148,12 @@ namespace BaskiDiz.Tests
             {
                 var path = wanted;
                 // Mono answers for a top-level key such as Software even when it holds nothing.
-                for (var parent = path.Substring(0, path.LastIndexOf('\\')); parent.Contains('\\') && Read(parent) == null; parent = path.Substring(0, path.LastIndexOf('\\'))) path = parent;
+                for (var parent = Parent(path); parent.Contains('\\') && !Exists(parent); parent = Parent(path)) path = parent;
                 kept[path] = Read(path);
             }
         }
+        static string Parent(string path) => path.Substring(0, path.LastIndexOf('\\'));
+        static bool Exists(string path) { using (var key = Registry.CurrentUser.OpenSubKey(path)) return key != null; }
         static Tree Read(string path) { using (var key = Registry.CurrentUser.OpenSubKey(path)) return key == null ? null : Read(key); }
         static Tree Read(RegistryKey key)
         {
