@@ -62,6 +62,17 @@ namespace BaskiDiz.Tests
                 Assert.Single(dialogs.Seen, m => m.StartsWith("Proje açılamadı"));
                 Assert.Empty(empty.D.photos);
 
+                // A second launch hands projects on through OpenJobs, oldest first: an oversized
+                // request is refused once and taken away, so the next one is opened.
+                var requests = Path.Combine(Program.Root, "OpenJobs"); Directory.CreateDirectory(requests);
+                var oversized = Path.Combine(requests, Guid.NewGuid() + ".txt"); var next = Path.Combine(requests, Guid.NewGuid() + ".txt");
+                File.WriteAllText(oversized, new string('a', 40 * 1024)); File.SetLastWriteTimeUtc(oversized, DateTime.UtcNow.AddMinutes(-1));
+                File.WriteAllText(next, window.ProjectPath);
+                var scan = typeof(Workspace).GetMethod("Scan", BindingFlags.Instance | BindingFlags.NonPublic);
+                for (var i = 0; i < 2; i++) Wait((Task)scan.Invoke(work, null));
+                Assert.Single(dialogs.Seen, m => m.EndsWith("Proje yolu çok uzun."));
+                Assert.Empty(Directory.GetFiles(requests));
+
                 foreach (var editor in work.Windows.ToArray()) editor.FinishUiCheck();
                 Assert.False(Directory.Exists(Path.Combine(folder, "session")));
             }

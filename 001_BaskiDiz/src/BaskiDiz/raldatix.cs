@@ -190,8 +190,8 @@ namespace BaskiDiz {
                     incoming = true;
                     try {
                         // The request holds nothing but a project path, so anything over 32 KB is
-                        // rejected before it is read.
-                        if (new FileInfo(requestFile).Length > 32 * 1024) throw new Exception("Proje yolu çok uzun.");
+                        // deleted and rejected before it is read.
+                        if (new FileInfo(requestFile).Length > 32 * 1024) { SFile.Delete(requestFile); throw new Exception("Proje yolu çok uzun."); }
                         // The request is deleted before the path is checked or opened. A bad
                         // request is therefore never retried on the next tick.
                         var projectFile = SFile.ReadAllText(requestFile); SFile.Delete(requestFile);

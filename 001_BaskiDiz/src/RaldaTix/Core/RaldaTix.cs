@@ -48,6 +48,9 @@ namespace RaldaTix.Core {
                         using (var entryStream = entry.Open())
                             input.CopyTo(entryStream);
                     }
+                    // The archive writes its central directory when it is disposed, so that
+                    // comes before the file is flushed to disk.
+                    archive.Dispose();
                     output.Flush(true);
                 }
                 Commit(stage, destination);
