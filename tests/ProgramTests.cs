@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -49,6 +50,14 @@ namespace BaskiDiz.Tests
             File.WriteAllText(Path.Combine(staging, "x64", "libSkiaSharp.so"), "yerel");
             File.WriteAllText(Path.Combine(install, "RaldaTix.exe"), "eski");
             Assert.Equal(1, Run(updater, "0 \"" + staging + "\"").code);
+            // A file that can never be written (a link into a missing folder, as a file Windows
+            // keeps locked) fails the update: 1, and the staged files stay for the next try.
+            Directory.CreateDirectory(Path.Combine(install, "x64"));
+            var locked = Path.Combine(install, "x64", "libSkiaSharp.so");
+            Process.Start("ln", "-s \"" + Path.Combine(install, "yok", "x") + "\" \"" + locked + "\"").WaitForExit();
+            Assert.Equal(1, Run(updater, "0 \"" + staging + "\" \"" + install + "\" \"" + Path.Combine(install, "yok.exe") + "\"").code);
+            Assert.True(File.Exists(Path.Combine(staging, "x64", "libSkiaSharp.so")));
+            File.Delete(locked);
             Assert.Equal(0, Run(updater, "0 \"" + staging + "\" \"" + install + "\" \"" + Path.Combine(install, "yok.exe") + "\"").code);
             Assert.Equal("yeni", File.ReadAllText(Path.Combine(install, "RaldaTix.exe")));
             Assert.Equal("yerel", File.ReadAllText(Path.Combine(install, "x64", "libSkiaSharp.so")));

@@ -7,8 +7,8 @@ namespace BaskiDiz.Updater;
 
 /// <summary>
 /// Argument order: parent process id, staging folder, install folder, path of the executable to
-/// restart. Returns 1 only when fewer than four arguments are given, otherwise 0 even if steps
-/// fail.
+/// restart. Returns 1 when fewer than four arguments are given or a file cannot be copied,
+/// otherwise 0 even if the later steps fail.
 /// </summary>
 internal static class Program
 {
@@ -49,7 +49,9 @@ internal static class Program
         }
         catch
         {
-            // Best-effort.
+            // The install is left part-copied: the editor is not restarted on it, and the staging
+            // folder is kept so that no update file is lost.
+            return 1;
         }
 
         try
@@ -69,7 +71,7 @@ internal static class Program
             // Ignore
         }
 
-        // Runs even when copying failed, so staged files not yet copied are lost.
+        // Runs only after every staged file was copied.
         try
         {
             if (Directory.Exists(stagingDir))
@@ -102,8 +104,8 @@ internal static class Program
 
     private static void CopyFileWithRetry(string source, string dest)
     {
-        // Up to 20 attempts 200 ms apart, about 4 seconds per locked file; after the last failure
-        // the file is silently left uncopied.
+        // Up to 20 attempts 200 ms apart, about 4 seconds per locked file; the last failure is
+        // thrown.
         for (var i = 0; i < 20; i++)
         {
             try
@@ -111,7 +113,7 @@ internal static class Program
                 File.Copy(source, dest, true);
                 return;
             }
-            catch
+            catch when (i < 19)
             {
                 Thread.Sleep(200);
             }
