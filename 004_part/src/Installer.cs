@@ -74,7 +74,7 @@ sealed class Installer : Form {
             catch(Exception ex) { Error(ex); }
         };
     }
-    void Error(Exception ex) { status.Text = "İşlem tamamlanamadı: " + ex.Message; MessageBox.Show(this,ex.Message,"SolsaRex kurulumu",MessageBoxButtons.OK,MessageBoxIcon.Asterisk); }
+    void Error(Exception ex) { status.Text = "İşlem tamamlanamadı: " + ex.Message; MessageBox.Show(this,ex.Message,"SolsaRex kurulumu",MessageBoxButtons.OK,MessageBoxIcon.Error); }
     void RememberHost(string path) {
         if (string.IsNullOrEmpty(path) || !File.Exists(path)) return;
         var file=new FileInfo(path);
