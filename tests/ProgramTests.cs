@@ -52,13 +52,14 @@ namespace BaskiDiz.Tests
             Assert.Equal(1, Run(updater, "0 \"" + staging + "\"").code);
             // A file that can never be written (a link into a missing folder, as a file Windows
             // keeps locked) fails the update: 1, and the staged files stay for the next try.
+            var update = "0 \"" + staging + "\" \"" + install + "\" \"" + Path.Combine(install, "yok.exe") + "\"";
             Directory.CreateDirectory(Path.Combine(install, "x64"));
             var locked = Path.Combine(install, "x64", "libSkiaSharp.so");
             Process.Start("ln", "-s \"" + Path.Combine(install, "yok", "x") + "\" \"" + locked + "\"").WaitForExit();
-            Assert.Equal(1, Run(updater, "0 \"" + staging + "\" \"" + install + "\" \"" + Path.Combine(install, "yok.exe") + "\"").code);
+            Assert.Equal(1, Run(updater, update).code);
             Assert.True(File.Exists(Path.Combine(staging, "x64", "libSkiaSharp.so")));
             File.Delete(locked);
-            Assert.Equal(0, Run(updater, "0 \"" + staging + "\" \"" + install + "\" \"" + Path.Combine(install, "yok.exe") + "\"").code);
+            Assert.Equal(0, Run(updater, update).code);
             Assert.Equal("yeni", File.ReadAllText(Path.Combine(install, "RaldaTix.exe")));
             Assert.Equal("yerel", File.ReadAllText(Path.Combine(install, "x64", "libSkiaSharp.so")));
             Assert.False(Directory.Exists(staging));
