@@ -21,7 +21,6 @@ using System.Threading.Tasks;
 using System.Windows.Automation;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
-using SkiaSharp;
 using RaldaTix.Core;
 using BaskiDiz.Shared;
 using Path = System.IO.Path;
@@ -232,7 +231,7 @@ namespace BaskiDiz {
                 // start an import on its own. In every other case, including when no window
                 // exists, a new window is created.
                 var target = appendToActive || visibleTarget?.CanStartImport == true ? visibleTarget : New();
-                if (target.WindowState == System.Windows.Forms.FormWindowState.Minimized) target.WindowState = System.Windows.Forms.FormWindowState.Normal;
+                if (target.WindowState == FormWindowState.Minimized) target.WindowState = FormWindowState.Normal;
                 // The job file is deleted before the import starts. If the import then fails, the
                 // catch finds no file to move, so only jobs that fail validation end up in
                 // FailedJobs.
