@@ -43,12 +43,12 @@ namespace BaskiDiz
 
             // Limits outgoing HTTPS to TLS 1.2 and 1.3 for this process.
             ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12 | SecurityProtocolType.Tls13;
-            bool yeniSet;
+            bool createdNew;
             // The mutex name holds the user name and the Local prefix, so there is one copy per
             // user in each session.
-            using (var mutex = new Mutex(true, "Local\\RaldaTix05-" + Environment.UserName, out yeniSet))
+            using (var mutex = new Mutex(true, "Local\\RaldaTix05-" + Environment.UserName, out createdNew))
             {
-                if (!yeniSet)
+                if (!createdNew)
                 {
                     // Zaten çalışan örneğe açılacak işleri ve göster isteğini ilet.
                     var openJobs = Path.Combine(Root, "OpenJobs");
