@@ -64,18 +64,18 @@ namespace RaldaTix.Core
                 starts[rows] = n;
                 // Walks split back from the last photo to recover the first index of each row.
                 for (int row = rows; row > 0; row--) starts[row - 1] = split[row, starts[row]];
-                double[] widths = new double[rows];
-                // Height each row would need to exactly fill the width, stored in widths.
-                for (int row = 0; row < rows; row++) widths[row] = (area.w - (starts[row + 1] - starts[row] - 1) * gap) / (prefix[starts[row + 1]] - prefix[starts[row]]);
+                double[] heights = new double[rows];
+                // Height each row would need to exactly fill the width.
+                for (int row = 0; row < rows; row++) heights[row] = (area.w - (starts[row + 1] - starts[row] - 1) * gap) / (prefix[starts[row + 1]] - prefix[starts[row]]);
                 // Shrinks all rows evenly when their heights plus gaps exceed the area; never
                 // enlarges, so rows never get wider than the area.
-                double scale = Math.Min(1, (area.h - (rows - 1) * gap) / widths.Sum());
+                double scale = Math.Min(1, (area.h - (rows - 1) * gap) / heights.Sum());
                 // Centres the stack of rows vertically.
-                double y = area.y + (area.h - widths.Sum() * scale - (rows - 1) * gap) / 2;
+                double y = area.y + (area.h - heights.Sum() * scale - (rows - 1) * gap) / 2;
                 var frames = new Frame[n];
                 for (int row = 0; row < rows; row++)
                 {
-                    double height = widths[row] * scale;
+                    double height = heights[row] * scale;
                     double rowWidth = (prefix[starts[row + 1]] - prefix[starts[row]]) * height + (starts[row + 1] - starts[row] - 1) * gap;
                     // Centres each row horizontally; a row is narrower than the area only after
                     // scaling.
