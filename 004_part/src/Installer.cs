@@ -159,14 +159,12 @@ sealed class Installer : Form {
             // On an update, the manifest and registry are rewritten with only the remembered
             // origins, so a connected extension keeps working without step 3.
             if(existingOrigins.Count>0) RegisterHost(null);
-            {
-                bool registered = existingOrigins.Count>0;
-                connect.Enabled=run.Enabled=copy.Enabled=chrome.Enabled=true;
-                status.Text=registered?"Güncelleme tamamlandı. Mevcut Chrome uzantısı kimlikleri ve çalışmalar korundu. SolsaRex’yı açabilirsiniz.":"Program kuruldu. Chrome uzantısını ekleyip bağlantıyı tamamlayın. Kurulum klasörü: "+folder+"";
-                // A desktop shortcut is optional; any COM failure is ignored.
-                try { dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); dynamic shortcut=shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"RaldaTix.lnk")); shortcut.TargetPath=Path.Combine(folder,"windows","RaldaTix.exe"); shortcut.WorkingDirectory=Path.Combine(folder,"windows"); shortcut.Save(); } catch {}
-            }
-        } catch(Exception ex2) { install.Enabled=true; Error(ex2); }
+            bool registered = existingOrigins.Count>0;
+            connect.Enabled=run.Enabled=copy.Enabled=chrome.Enabled=true;
+            status.Text=registered?"Güncelleme tamamlandı. Mevcut Chrome uzantısı kimlikleri ve çalışmalar korundu. SolsaRex’yı açabilirsiniz.":"Program kuruldu. Chrome uzantısını ekleyip bağlantıyı tamamlayın. Kurulum klasörü: "+folder;
+            // A desktop shortcut is optional; any COM failure is ignored.
+            try { dynamic shell=Activator.CreateInstance(Type.GetTypeFromProgID("WScript.Shell")); dynamic shortcut=shell.CreateShortcut(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),"RaldaTix.lnk")); shortcut.TargetPath=Path.Combine(folder,"windows","RaldaTix.exe"); shortcut.WorkingDirectory=Path.Combine(folder,"windows"); shortcut.Save(); } catch {}
+        } catch(Exception ex) { install.Enabled=true; Error(ex); }
     }
     static void ExtractPayload(Stream payload,string stage){
         using(ZipArchive archive=new ZipArchive(payload,ZipArchiveMode.Read,true)){
