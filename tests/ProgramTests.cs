@@ -28,7 +28,7 @@ namespace BaskiDiz.Tests
         [Fact]
         public void HostAnswersThePingAndQueuesNothingWithoutALicence()
         {
-            var host = Built("003_Shared", "BaskiDiz.Host.exe");
+            var host = Built("BaskiDiz.Host", "BaskiDiz.Host.exe");
             var ping = Run(host, "", Framed("{\"type\":\"raldatix-ping\"}"));
             Assert.Equal(0, ping.code);
             Assert.Equal("{\"ok\":true,\"version\":\"1.1.0\",\"protocol\":1,\"installed\":true,\"found\":false}", Reply(ping.output));
@@ -43,7 +43,7 @@ namespace BaskiDiz.Tests
         [Fact]
         public void UpdaterCopiesTheStagedFilesOverTheInstall()
         {
-            var updater = Built("002_BaskiDizUpdater", "RaldaTix.Updater.exe");
+            var updater = Built("RaldaTix.Updater", "RaldaTix.Updater.exe");
             var staging = NewFolder(); var install = NewFolder();
             Directory.CreateDirectory(Path.Combine(staging, "x64"));
             File.WriteAllText(Path.Combine(staging, "RaldaTix.exe"), "yeni");
