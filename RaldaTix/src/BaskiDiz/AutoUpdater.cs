@@ -8,7 +8,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using BaskiDiz.Shared;
-using RaldaTix.Core;
 
 namespace BaskiDiz
 {

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Windows.Forms;
 using RaldaTix.Core;
 using Microsoft.Win32;
-using Application = System.Windows.Forms.Application;
 
 namespace BaskiDiz
 {

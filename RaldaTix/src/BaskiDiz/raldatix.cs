@@ -1,29 +1,14 @@
-using Microsoft.Win32;
-using SkiaSharp;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Drawing.Imaging;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
 using System.IO;
-using System.IO.Compression;
 using System.Linq;
-using System.Net.Http;
-using System.Runtime.Serialization.Json;
-using System.Net.WebSockets;
-using System.Runtime.InteropServices;
-using System.Security;
-using System.Security.Cryptography;
-using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
-using System.Windows.Automation;
 using System.Windows.Forms;
 using System.Web.Script.Serialization;
 using RaldaTix.Core;
 using BaskiDiz.Shared;
-using Path = System.IO.Path;
 using SFile = System.IO.File;
 
 namespace BaskiDiz {
