@@ -6,10 +6,9 @@ using System.Linq;
 namespace RaldaTix.Core {
     public static class Store {
         public static bool SafeAsset(string name) {
-            Guid guid;
             // Only a GUID file name with any extension passes; separators and dot names are
             // refused before the name is combined with a folder path.
-            return !string.IsNullOrEmpty(name) && name.Length < 100 && name.IndexOfAny(new[] { '/', '\\', ':' }) < 0 && name != "." && name != ".." && Guid.TryParse(Path.GetFileNameWithoutExtension(name), out guid);
+            return !string.IsNullOrEmpty(name) && name.Length < 100 && name.IndexOfAny(new[] { '/', '\\', ':' }) < 0 && name != "." && name != ".." && Guid.TryParse(Path.GetFileNameWithoutExtension(name), out _);
         }
         public static void AtomicWrite(string path, byte[] bytes) {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
